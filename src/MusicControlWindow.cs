@@ -57,8 +57,8 @@ public sealed class MusicControlWindow : Window
             return;
         }
 
-        // The panel is always drawn compact here; the setting changes only the window size.
-        OrbitalMusicPanel.Draw(inRect, compactMode: true);
+        // Inside this window the mini-player setting picks the compact layout as well as the size.
+        OrbitalMusicPanel.Draw(inRect, inGameWindow: true);
         DrawCloseButton(inRect);
     }
 

@@ -1289,7 +1289,7 @@ namespace OrbitalMusic
                 StopVanillaMusic();
                 if (!EnsureTrackLoadedForPlayback(track))
                 {
-                    if (track.LoadState == OrbitalMusicTrackLoadState.Loading || track.LoadState == OrbitalMusicTrackLoadState.NotLoaded)
+                    if (track.LoadState == OrbitalMusicTrackLoadState.Loading || track.LoadState == OrbitalMusicTrackLoadState.NotRequested)
                     {
                         pendingStartTrack = track;
                         pendingStartResumeSavedTime = resumeSavedTime;
@@ -2102,7 +2102,7 @@ namespace OrbitalMusic
             {
                 track.ResetFailedLoad();
             }
-            if (track.LoadState == OrbitalMusicTrackLoadState.NotLoaded)
+            if (track.LoadState == OrbitalMusicTrackLoadState.NotRequested)
             {
                 track.BeginLoad();
             }
@@ -2124,7 +2124,7 @@ namespace OrbitalMusic
             for (int i = 0; i < playlistCache.Count; i++)
             {
                 OrbitalMusicTrack track = playlistCache[i];
-                if (track.LoadState == OrbitalMusicTrackLoadState.NotLoaded)
+                if (track.LoadState == OrbitalMusicTrackLoadState.NotRequested)
                 {
                     track.BeginLoad();
                     if (track.LoadState == OrbitalMusicTrackLoadState.Failed)
@@ -2152,7 +2152,7 @@ namespace OrbitalMusic
             }
 
             pendingStartTrack.UpdateLoad();
-            if (pendingStartTrack.LoadState == OrbitalMusicTrackLoadState.Loading || pendingStartTrack.LoadState == OrbitalMusicTrackLoadState.NotLoaded)
+            if (pendingStartTrack.LoadState == OrbitalMusicTrackLoadState.Loading || pendingStartTrack.LoadState == OrbitalMusicTrackLoadState.NotRequested)
             {
                 return;
             }
