@@ -95,7 +95,12 @@ public sealed class GameHost
         }
     }
 
-    public void Key(KeyCode key, char character = '\0') => Frame(new Event { type = EventType.KeyDown, keyCode = key, character = character });
+    /// <summary>A KeyDown through one GUI pass, then a repaint frame that draws the result.</summary>
+    public void Key(KeyCode key, char character = '\0')
+    {
+        Frame(new Event { type = EventType.KeyDown, keyCode = key, character = character });
+        Frame();
+    }
 
     /// <summary>Mouse down and up on the centre of the nth widget with this text in the top window.</summary>
     public bool Click(string text, int occurrence = 1)
@@ -109,6 +114,7 @@ public sealed class GameHost
         Vector2 point = widget.Rect.center;
         MouseEvent(EventType.MouseDown, point);
         MouseEvent(EventType.MouseUp, point);
+        Frame();
         return true;
     }
 
@@ -118,6 +124,7 @@ public sealed class GameHost
         MouseEvent(EventType.MouseDown, from);
         MouseEvent(EventType.MouseDrag, to);
         MouseEvent(EventType.MouseUp, to);
+        Frame();
     }
 
     /// <summary>Clicks the top window's text field, then types each character into it.</summary>
