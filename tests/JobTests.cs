@@ -177,9 +177,7 @@ public class JobTests : ModTest
         OpenWindowInGame();
         Click("Aurora");
         Host.Wait(1f);
-        Rect progress = Widget("Progress");
-        float barY = progress.y + 31f, barWidth = progress.width / 0.45f;
-        Host.Drag(new Vector2(progress.x + 1f, barY), new Vector2(progress.x + barWidth / 2f, barY));
+        DragProgressTo(0.5f);
         Assert.InRange(Source("Aurora").time, 4.9f, 5.2f);
 
         Click("Comet");

@@ -116,6 +116,14 @@ public abstract class ModTest : IDisposable
 
     protected static Rect Widget(string text) => Find.WindowStack.Top.Drawn.First(w => w.Text == text).Rect;
 
+    /// <summary>Drags the progress bar, which lies 27 below its label and 1/0.45 as wide, from its start to a fraction of it.</summary>
+    protected void DragProgressTo(float fraction)
+    {
+        Rect label = Widget("Progress");
+        float barY = label.y + 31f, barWidth = label.width / 0.45f;
+        Host.Drag(new Vector2(label.x + 1f, barY), new Vector2(label.x + barWidth * fraction, barY));
+    }
+
     public void Dispose()
     {
         Console.SetOut(consoleOut);

@@ -56,9 +56,7 @@ public class RuleTests : ModTest
         Assert.InRange(Source("Aurora").time, 0f, 0.2f);
 
         Host.Wait(2f);
-        Rect progress = Widget("Progress");
-        float barY = progress.y + 31f, barWidth = progress.width / 0.45f;
-        Host.Drag(new Vector2(progress.x + 1f, barY), new Vector2(progress.x + barWidth * 0.95f, barY));
+        DragProgressTo(0.95f);
         Assert.InRange(Source("Aurora").time, 0f, 0.2f);
         Assert.Equal(0f, Settings.SavedSongTimes[Id("Aurora")], 1);
     }
