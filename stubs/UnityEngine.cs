@@ -73,21 +73,17 @@ namespace UnityEngine
         public static float Abs(float value) => Math.Abs(value);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1E-44f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static int FloorToInt(float value) => (int)Math.Floor(value);
         public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
     }
 
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
         UpperRight,
         MiddleLeft,
         MiddleCenter,
@@ -234,7 +230,6 @@ namespace UnityEngine
 
     public enum AudioType
     {
-        UNKNOWN = 0,
         OGGVORBIS = 14,
     }
 

@@ -232,7 +232,6 @@ namespace Verse
     public enum ProgramState
     {
         Entry,
-        MapInitializing,
         Playing,
     }
 
