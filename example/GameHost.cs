@@ -74,14 +74,11 @@ public sealed class GameHost
         Event.current = input ?? new Event { type = EventType.Repaint };
         Event.current.screenPosition = mouse;
         Current.Root.uiRoot.UIRootOnGUI();
-        if (Current.Root is Root_Play play)
+        Find.MusicManagerEntry?.MusicManagerEntryUpdate();
+        Find.MusicManagerPlay?.MusicUpdate();
+        if (Current.ProgramState == ProgramState.Playing)
         {
-            play.musicManagerPlay.MusicUpdate();
             worldRenderer.CheckActivateWorldCamera();
-        }
-        else if (Current.Root is Root_Entry entry)
-        {
-            entry.musicManagerEntry.MusicManagerEntryUpdate();
         }
         Time.realtimeSinceStartup += FrameSeconds;
     }
@@ -181,7 +178,7 @@ public sealed class GameHost
     /// <summary>Leaving a scene stops its music manager and drops it, as a scene load does.</summary>
     private static void EndScene()
     {
-        AudioSource old = (Current.Root as Root_Play)?.musicManagerPlay.audioSource ?? (Current.Root as Root_Entry)?.musicManagerEntry.audioSource;
+        AudioSource old = Find.MusicManagerPlay?.audioSource ?? Find.MusicManagerEntry?.audioSource;
         old?.Stop();
         AudioSource.All.Remove(old);
         WorldRendererUtility.CurrentWorldRenderMode = WorldRenderMode.None;

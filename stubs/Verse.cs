@@ -194,7 +194,7 @@ namespace Verse
             }
 
             XElement element = Scribe.node.Element(label);
-            list = element == null || Scribe.IsNull(element) ? null : element.Elements("li").Select(li => Scribe.Read<T>(li.Value)).ToList();
+            list = element == null || Scribe.IsNull(element) ? null : ReadItems<T>(element);
         }
 
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode)
@@ -217,8 +217,8 @@ namespace Verse
                 return;
             }
 
-            List<K> keys = element.Element("keys")?.Elements("li").Select(li => Scribe.Read<K>(li.Value)).ToList() ?? new List<K>();
-            List<V> values = element.Element("values")?.Elements("li").Select(li => Scribe.Read<V>(li.Value)).ToList() ?? new List<V>();
+            List<K> keys = ReadItems<K>(element.Element("keys"));
+            List<V> values = ReadItems<V>(element.Element("values"));
             dict = new Dictionary<K, V>();
             for (int i = 0; i < keys.Count && i < values.Count; i++)
             {
@@ -227,6 +227,8 @@ namespace Verse
         }
 
         private static IEnumerable<XElement> Items<T>(IEnumerable<T> items) => items.Select(item => new XElement("li", Scribe.Write(item)));
+
+        private static List<T> ReadItems<T>(XElement element) => element?.Elements("li").Select(li => Scribe.Read<T>(li.Value)).ToList() ?? new List<T>();
     }
 
     public enum ProgramState
