@@ -169,7 +169,8 @@ public sealed class GameHost
     public static string Audio() => string.Join("\n", AudioSource.All.Select(s =>
         $"{s.gameObject.name}: {s.clip?.name ?? "no clip"} {s.time:0.0}/{s.clip?.length ?? 0f:0.0}s volume {s.volume:0.00} {(s.isPlaying ? "playing" : s.isPaused ? "paused" : "stopped")}"));
 
-    private void MouseEvent(EventType type, Vector2 contentPoint)
+    /// <summary>One frame with a mouse event at this point, in the top window's coordinates.</summary>
+    public void MouseEvent(EventType type, Vector2 contentPoint)
     {
         mouse = TopWindow.ContentOrigin + contentPoint;
         Frame(new Event { type = type });

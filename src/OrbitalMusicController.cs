@@ -1263,10 +1263,11 @@ namespace OrbitalMusic
 
         /// <summary>
         /// Saving first keeps the resume point even if the fade-out is later cut short by a new
-        /// start.
+        /// start. A start still waiting on its load is dropped with the area.
         /// </summary>
         private static void ExitPlaybackContext()
         {
+            pendingStartTrack = null;
             SaveActiveTime();
             BeginCurrentFadeOut(true);
         }
@@ -1322,6 +1323,8 @@ namespace OrbitalMusic
             EnsureAudioSources();
             StopVanillaMusic();
             releaseVanillaWhenFadeCompletes = false;
+            // This newer start replaces any earlier one still waiting on its load.
+            pendingStartTrack = null;
 
             if (IsSameTrack(activeTrack, track) && currentSource != null && currentSource.clip != null)
             {

@@ -57,11 +57,13 @@ namespace OrbitalMusic
         private static Vector2 playlistScroll;
         private static Vector2 fullPanelScroll;
         /// <summary>
-        /// True from a mouse-down on the progress bar until the matching mouse-up.
-        /// progressDragSeconds holds the seek target, which is applied only on release.
+        /// True from a mouse-down on the progress bar until the matching mouse-up, or until
+        /// another song than progressDragTrack is current. progressDragSeconds holds the seek
+        /// target, which is applied only on release.
         /// </summary>
         private static bool progressDragActive;
         private static float progressDragSeconds;
+        private static OrbitalMusicTrack progressDragTrack;
 
         public static void Draw(Rect rect, bool inGameWindow)
         {
@@ -471,9 +473,16 @@ namespace OrbitalMusic
             // Grows the 8-pixel bar by 6 on every side, making a 20-pixel-tall hit area that is
             // easier to grab.
             var dragHitRect = barRect.ExpandedBy(6f);
+            // A drag begun on another song is dropped, so its target never seeks the new one.
+            if (progressDragActive && current != progressDragTrack)
+            {
+                progressDragActive = false;
+            }
+
             if (ev != null && ev.type == EventType.MouseDown && Mouse.IsOver(dragHitRect))
             {
                 progressDragActive = true;
+                progressDragTrack = current;
                 progressDragSeconds = SecondsFromMouse(barRect, maxSeconds, ev.mousePosition.x);
                 // Using the event stops other controls under the cursor from acting on the same
                 // click.

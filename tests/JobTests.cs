@@ -140,6 +140,14 @@ public class JobTests : ModTest
         Assert.True(Source("Comet").isPaused);
         Click("Comet");
         Assert.True(Playing("Comet"));
+
+        // A newer pick wins over an earlier one still loading.
+        AddSong("Nebula");
+        RefreshPlaylistNow();
+        SelectTrack(GetPlaylist("Nebula")[0]);
+        SelectTrack(GetPlaylist("Aurora")[0]);
+        Host.Wait(1f);
+        Assert.Equal("Aurora", CurrentTrack.DisplayName);
     }
 
     [Fact]
@@ -186,6 +194,15 @@ public class JobTests : ModTest
         Assert.InRange(saved, 5f, 9f);
         Click("Aurora");
         Assert.InRange(Source("Aurora").time, saved - 0.1f, saved + 0.2f);
+
+        // A drag held while the song ends and shuffle moves on never seeks the next song.
+        Click("Shuffle: Off");
+        Rect label = Widget("Progress");
+        Vector2 nearEnd = new(label.x + label.width / 0.45f * 0.9f, label.y + 31f);
+        Host.MouseEvent(EventType.MouseDown, nearEnd);
+        Host.Wait(6f);
+        Host.MouseEvent(EventType.MouseUp, nearEnd);
+        Assert.InRange(Source("Comet").time, 0f, 7f);
     }
 
     [Fact]
@@ -261,6 +278,22 @@ public class JobTests : ModTest
         Assert.Equal(OrbitalMusicPlaybackContext.Menu, CurrentContext);
         Assert.True(Playing("Aurora"));
         Assert.False(GameMusic.isPlaying);
+
+        // A song still loading when the area is left never starts outside it.
+        Settings.MenuDefaultTrackId = null;
+        float left = Time.realtimeSinceStartup;
+        while (Time.realtimeSinceStartup - left < 0.35f)
+        {
+            Host.Frame();
+        }
+        AddSong("Comet");
+        RefreshPlaylistNow();
+        SelectTrack(GetPlaylist("Comet")[0]);
+        Host.Frame();
+        Assert.Equal(OrbitalMusicPlaybackContext.None, CurrentContext);
+        Host.Wait(4f);
+        Assert.False(Playing("Comet"));
+        Assert.True(GameMusic.isPlaying);
     }
 
     [Fact]
