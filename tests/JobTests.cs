@@ -197,8 +197,7 @@ public class JobTests : ModTest
 
         // A drag held while the song ends and shuffle moves on never seeks the next song.
         Click("Shuffle: Off");
-        Rect label = Widget("Progress");
-        Vector2 nearEnd = new(label.x + label.width / 0.45f * 0.9f, label.y + 31f);
+        Vector2 nearEnd = ProgressBarPoint(0.9f);
         Host.MouseEvent(EventType.MouseDown, nearEnd);
         Host.Wait(6f);
         Host.MouseEvent(EventType.MouseUp, nearEnd);

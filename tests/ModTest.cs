@@ -116,13 +116,15 @@ public abstract class ModTest : IDisposable
 
     protected static Rect Widget(string text) => Find.WindowStack.Top.Drawn.First(w => w.Text == text).Rect;
 
-    /// <summary>Drags the progress bar, which lies 27 below its label and 1/0.45 as wide, from its start to a fraction of it.</summary>
-    protected void DragProgressTo(float fraction)
+    /// <summary>A point on the progress bar, which lies 27 below its label and 1/0.45 as wide, at a fraction of its width.</summary>
+    protected static Vector2 ProgressBarPoint(float fraction)
     {
         Rect label = Widget("Progress");
-        float barY = label.y + 31f, barWidth = label.width / 0.45f;
-        Host.Drag(new Vector2(label.x + 1f, barY), new Vector2(label.x + barWidth * fraction, barY));
+        return new Vector2(label.x + label.width / 0.45f * fraction, label.y + 31f);
     }
+
+    /// <summary>Drags the progress bar from its start to a fraction of it.</summary>
+    protected void DragProgressTo(float fraction) => Host.Drag(ProgressBarPoint(0f), ProgressBarPoint(fraction));
 
     public void Dispose()
     {
