@@ -172,9 +172,9 @@ namespace OrbitalMusic
             var columnWidth = (inner.width - Gap * 2f) / 3f;
             GUI.color = Color.white;
             var playPauseLabel = OrbitalMusicController.IsPlaying ? OrbitalMusicText.Pause : OrbitalMusicText.Play;
-            DrawActionButton(new Rect(inner.x, controlsY, columnWidth, 32f), OrbitalMusicText.Previous, OrbitalMusicText.TipPrevious, OrbitalMusicController.PlayPreviousSong);
-            DrawActionButton(new Rect(inner.x + columnWidth + Gap, controlsY, columnWidth, 32f), playPauseLabel, OrbitalMusicText.TipPlayPause, OrbitalMusicController.TogglePlayPause);
-            DrawActionButton(new Rect(inner.x + (columnWidth + Gap) * 2f, controlsY, columnWidth, 32f), OrbitalMusicText.Next, OrbitalMusicText.TipNext, OrbitalMusicController.PlayNextSong);
+            DrawActionButton(new Rect(inner.x, controlsY, columnWidth, ButtonHeight), OrbitalMusicText.Previous, OrbitalMusicText.TipPrevious, OrbitalMusicController.PlayPreviousSong);
+            DrawActionButton(new Rect(inner.x + columnWidth + Gap, controlsY, columnWidth, ButtonHeight), playPauseLabel, OrbitalMusicText.TipPlayPause, OrbitalMusicController.TogglePlayPause);
+            DrawActionButton(new Rect(inner.x + (columnWidth + Gap) * 2f, controlsY, columnWidth, ButtonHeight), OrbitalMusicText.Next, OrbitalMusicText.TipNext, OrbitalMusicController.PlayNextSong);
         }
 
         private static void DrawHeader(Rect rect)
@@ -521,7 +521,7 @@ namespace OrbitalMusic
             }
 
             // The thumb widens from 10 to 12 pixels while hovered or dragged.
-            var thumbSize = highlight ? Padding : 10f;
+            var thumbSize = highlight ? 12f : 10f;
             // The thumb is centred on the fill edge and extends 4 pixels above and below the bar.
             var thumbRect = new Rect(rect.x + rect.width * Mathf.Clamp01(percent) - thumbSize / 2f, rect.y - 4f, thumbSize, rect.height + 8f);
             // The clamp keeps the thumb's centre between the two bar ends, so at most half of it
@@ -619,8 +619,6 @@ namespace OrbitalMusic
         {
             var titleHeight = 18f;
             var buttonY = rect.y + titleHeight + 4f;
-            var buttonHeight = SmallButtonHeight;
-            var buttonWidth = rect.width;
 
             Text.Font = GameFont.Tiny;
             Text.Anchor = TextAnchor.UpperLeft;
@@ -628,8 +626,8 @@ namespace OrbitalMusic
             Widgets.Label(new Rect(rect.x, rect.y, rect.width, titleHeight), FitText(title + ": " + keyLabel, rect.width));
             GUI.color = Color.white;
 
-            var assignRect = new Rect(rect.x, buttonY, buttonWidth, buttonHeight);
-            var clearRect = new Rect(rect.x, buttonY + buttonHeight + 6f, buttonWidth, buttonHeight);
+            var assignRect = new Rect(rect.x, buttonY, rect.width, SmallButtonHeight);
+            var clearRect = new Rect(rect.x, buttonY + SmallButtonHeight + 6f, rect.width, SmallButtonHeight);
             // Each delegate captures this column's target, so the Assign and Clear buttons act
             // only on their own shortcut.
             DrawActionButton(assignRect, OrbitalMusicText.Assign, OrbitalMusicText.TipShortcutAssign, delegate
