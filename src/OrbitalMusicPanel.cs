@@ -6,8 +6,8 @@
  * capture, picks a layout, and then restores the font, anchor and colour that the helpers change.
  * The full layout stacks the header, search bar, playlist and bottom controls, and falls back to a
  * scroll view when the given rect is too short. The only state kept between passes is the two
- * scroll positions and the progress-bar drag flag and target, which hold a seek until the mouse is
- * released.
+ * scroll positions and the progress-bar drag flag, target and song, which hold a seek until the
+ * mouse is released.
  */
 using System;
 using System.Collections.Generic;
