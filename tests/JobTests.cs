@@ -280,11 +280,7 @@ public class JobTests : ModTest
 
         // A song still loading when the area is left never starts outside it.
         Settings.MenuDefaultTrackId = null;
-        float left = Time.realtimeSinceStartup;
-        while (Time.realtimeSinceStartup - left < 0.35f)
-        {
-            Host.Frame();
-        }
+        Host.Wait(0.35f);
         AddSong("Comet");
         RefreshPlaylistNow();
         SelectTrack(GetPlaylist("Comet")[0]);
